@@ -108,7 +108,7 @@ namespace Jellyfish_Connect
         /// The JSON is logged first, then passed inside single quotes to the page, which must parse
         /// it.
         /// </summary>
-        public async static Task syncFrontEnd()
+        public async static System.Threading.Tasks.Task syncFrontEnd()
         {
             String results = JsonConvert.SerializeObject(new{
                 appVersion = appVersion,

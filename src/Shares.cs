@@ -611,7 +611,7 @@ namespace Jellyfish_Connect
                             }
                             else
                             {
-                                var arguments = "$env:driveLetter = '" + driveLetter + "' ; $env:shareName = '" + escapeForPowerShell(shareName) + "' ; powershell -ExecutionPolicy Bypass -File '" + escapeForPowerShell(Directory.GetCurrentDirectory()) + "\\loginScript.ps1'";
+                                var arguments = "$env:driveLetter = '" + driveLetter + "' ; $env:hostname = '" + escapeForPowerShell(hostname) + "' ; $env:shareName = '" + escapeForPowerShell(shareName) + "' ; powershell -ExecutionPolicy Bypass -File '" + escapeForPowerShell(Directory.GetCurrentDirectory()) + "\\loginScript.ps1'";
                                 startInfo.Arguments = arguments;
                             }
 

@@ -30,10 +30,9 @@ namespace Zeroconf
     public static class ZeroconfResolver
     {
         /// <summary>
-        /// Browses for the service type (such as "_syberio._tcp.local.") for scanTime, three
-        /// seconds by default.
+        /// Browses for the service type (such as "_syberio._tcp.local.") for three seconds.
         /// </summary>
-        public static async Task<IReadOnlyList<ZeroconfHost>> ResolveAsync(string protocol, TimeSpan scanTime = default(TimeSpan))
+        public static async Task<IReadOnlyList<ZeroconfHost>> ResolveAsync(string protocol)
         {
             DomainName serviceType = new DomainName(protocol.TrimEnd('.'));
             List<ResourceRecord> records = new List<ResourceRecord>();
@@ -49,7 +48,7 @@ namespace Zeroconf
                 };
                 mdns.Start();
                 mdns.SendQuery(serviceType, type: DnsType.PTR);
-                await Task.Delay(scanTime == default(TimeSpan) ? TimeSpan.FromSeconds(3) : scanTime);
+                await Task.Delay(TimeSpan.FromSeconds(3));
                 mdns.Stop();
             }
 

@@ -40,7 +40,7 @@ namespace Jellyfish_Connect.Tests
         public void installRemoteAccessThenUninstallIt()
         {
             Assert.False((bool)status()["isInstalled"]);
-            Assert.Equal("", status()["hostId"]);
+            Assert.Equal("", (string)status()["hostId"]);
 
             app.send("installRemoteAccess", "window.onRemoteAccessInstallSuccess()");
             JObject installed = status();
@@ -68,12 +68,12 @@ namespace Jellyfish_Connect.Tests
             app.send("installRemoteAccess", "window.onRemoteAccessInstallSuccess()");
 
             string connected = app.send("connectToRemoteAccessNetwork " + network, "window.onRemoteAccessConnect");
-            Assert.Equal(JObject.Parse("{\"status\":\"OK\",\"networkId\":\"8056c2e21c000001\"}"), App.argument(connected, "onRemoteAccessConnectSuccess"));
+            Assert.True(JToken.DeepEquals(JObject.Parse("{\"status\":\"OK\",\"networkId\":\"8056c2e21c000001\"}"), App.argument(connected, "onRemoteAccessConnectSuccess")));
             app.waitFor("window.onGetServices(", app.mark);
 
             JObject shown = (JObject)App.argument(app.send("setViewId \"advanced\"", "window.onGetRemoteAccessStatus("), "onGetRemoteAccessStatus");
-            Assert.Equal("8056c2e21c000001", shown["networkId"]);
-            Assert.Equal("OK", shown["status"]);
+            Assert.Equal("8056c2e21c000001", (string)shown["networkId"]);
+            Assert.Equal("OK", (string)shown["status"]);
 
             app.send("copyRemoteAccessHostIdToClipboard", "Copy to clipboard Remote Access hostId");
             string copied = null;
@@ -82,8 +82,8 @@ namespace Jellyfish_Connect.Tests
 
             app.send("disconnectFromRemoteAccessNetwork " + network, "window.onRemoteAccessDisconnectSuccess('DISCONNECTED')");
             JObject left = status();
-            Assert.Equal("", left["networkId"]);
-            Assert.Equal("", left["status"]);
+            Assert.Equal("", (string)left["networkId"]);
+            Assert.Equal("", (string)left["status"]);
         }
     }
 }

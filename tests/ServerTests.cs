@@ -39,17 +39,17 @@ namespace Jellyfish_Connect.Tests
         {
             JObject service = getServices();
 
-            Assert.Equal("JF0001", service["serial"]);
-            Assert.Equal("jf-lab", service["hostname"]);
-            Assert.Equal("Jellyfish lab", service["displayName"]);
+            Assert.Equal("JF0001", (string)service["serial"]);
+            Assert.Equal("jf-lab", (string)service["hostname"]);
+            Assert.Equal("Jellyfish lab", (string)service["displayName"]);
             Assert.True((bool)service["jfmRecommendsUpdate"]);
             Assert.False((bool)service["jfmRequiresUpdate"]);
             Assert.False((bool)service["isConnected"]);
             JObject address = (JObject)((JArray)service["ipv4"]).Single();
-            Assert.Equal("192.168.77.2", address["ipServer"]);
-            Assert.Equal("192.168.77.1", address["ip"]);
-            Assert.Equal("jfc0", address["name"]);
-            Assert.Equal("jfc0", service["interfaces"][0]["name"]);
+            Assert.Equal("192.168.77.2", (string)address["ipServer"]);
+            Assert.Equal("192.168.77.1", (string)address["ip"]);
+            Assert.Equal("jfc0", (string)address["name"]);
+            Assert.Equal("jfc0", (string)service["interfaces"][0]["name"]);
         }
 
         [Fact]
@@ -68,7 +68,7 @@ namespace Jellyfish_Connect.Tests
             Assert.True((bool)listed["ipv4"][0]["isUsed"]);
 
             string refused = app.send(request, "window.onConnectServiceFailed(");
-            Assert.Equal("ERR_SERVICE_HOSTNAME_EXISTS", App.argument(refused, "onConnectServiceFailed")["err"]);
+            Assert.Equal("ERR_SERVICE_HOSTNAME_EXISTS", (string)App.argument(refused, "onConnectServiceFailed")["err"]);
         }
 
         [Fact]
@@ -124,14 +124,14 @@ namespace Jellyfish_Connect.Tests
             try
             {
                 restartServer("--legacy-only");
-                Assert.Equal("2.2.5", getServices()["jfmVersion"]);
+                Assert.Equal("2.2.5", (string)getServices()["jfmVersion"]);
 
                 restartServer("--no-info");
                 JObject fromTxt = getServices();
-                Assert.Equal("unknown", fromTxt["jfmVersion"]);
-                Assert.Equal("JF0001", fromTxt["serial"]);
-                Assert.Equal("Jellyfish Lab", fromTxt["displayName"]);
-                Assert.Equal("jf-lab", fromTxt["hostname"]);
+                Assert.Equal("unknown", (string)fromTxt["jfmVersion"]);
+                Assert.Equal("JF0001", (string)fromTxt["serial"]);
+                Assert.Equal("Jellyfish Lab", (string)fromTxt["displayName"]);
+                Assert.Equal("jf-lab", (string)fromTxt["hostname"]);
 
                 restartServer("--jfm-version 1.9.0");
                 Assert.Empty((JArray)App.argument(app.send("getServices", "window.onGetServices("), "onGetServices"));

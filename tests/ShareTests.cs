@@ -55,7 +55,7 @@ namespace Jellyfish_Connect.Tests
             storeAnn();
 
             JObject listed = (JObject)((JArray)App.argument(app.send("getServices", "window.onGetServices("), "onGetServices")).Single();
-            Assert.Equal(JObject.Parse("{\"name\":\"ann\",\"password\":null}"), listed["authUser"]);
+            Assert.True(JToken.DeepEquals(JObject.Parse("{\"name\":\"ann\",\"password\":null}"), listed["authUser"]));
             using (Credential credential = new Credential { Target = "jf-lab" })
             {
                 Assert.True(credential.Load());
@@ -71,7 +71,7 @@ namespace Jellyfish_Connect.Tests
 
             JObject mounted = (JObject)App.argument(app.send("mountShare {\"service\":" + App.service + ",\"share\":" + share + "}", "window.onShareMount"), "onShareMountComplete")["share"];
 
-            Assert.Equal("Z://jf-lab/media", mounted["path"]);
+            Assert.Equal("Z://jf-lab/media", (string)mounted["path"]);
             Assert.True((bool)mounted["isMounted"]);
             Assert.Equal("Z:\t\\\\jf-lab\\media\tann\n", mapped);
             Assert.Contains("explorer.exe :", app.waitForLaunch("explorer.exe"));
@@ -113,7 +113,7 @@ namespace Jellyfish_Connect.Tests
 
             Assert.False((bool)toggle("setAutoMountShare", "isAutoMounted", true)["isAutoMounted"]);
             JObject props = shareProps();
-            Assert.Equal("media", props["name"]);
+            Assert.Equal("media", (string)props["name"]);
             Assert.False((bool)props["isAutoMounted"]);
         }
 

@@ -30,7 +30,7 @@ namespace Jellyfish_Connect.Tests
             }
 
             string started = app.startOutput;
-            Assert.Equal("windows", App.argument(started, "onGetAppInfo")["os"]);
+            Assert.Equal("windows", (string)App.argument(started, "onGetAppInfo")["os"]);
             JArray adapters = (JArray)App.argument(started, "onGetNetworkInterfaces");
             Assert.Contains(adapters, a => (string)a["serviceName"] == "jfc0" && a["ipAddress"].Values<string>().SequenceEqual(new[] { "192.168.77.1" }));
             Assert.True(started.IndexOf("window.hideAppLoader('')") > started.IndexOf("window.onGetNetworkInterfaces("));

@@ -393,6 +393,7 @@ namespace Jellyfish_Connect
             {
                 AppData.netmaskOverride = service["clientSubnetMask"].ToString();
             }
+            manualConfig.clientNetMask = AppData.netmaskOverride;
             if (service["networkInterfaceType"].ToString().Equals("direct"))
             {
                 manualConfig.dbxType = "userId";

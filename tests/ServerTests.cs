@@ -83,10 +83,10 @@ namespace Jellyfish_Connect.Tests
         [Fact]
         public void connectServiceManuallyGivesAFixedAddressOrDhcp()
         {
-            string manual = "connectServiceManually {\"hostname\":\"jf-lab\",\"serial\":\"JF0001\",\"isRemote\":false,\"networkInterfaceName\":\"jfc0\"," + connection;
+            string manual = "connectServiceManually {\"hostname\":\"jf-lab\",\"serial\":\"JF0001\",\"isRemote\":false,\"networkInterfaceName\":\"jfc0\"," + connection.Replace("255.255.255.0", "255.255.0.0");
 
             string fixedAddress = app.send(manual + ",\"networkInterfaceType\":\"ipAddress\"}", "window.onConnectServiceComplete(");
-            Assert.Contains("WMI EnableStatic on 'jfc0': IPAddress=192.168.77.1 SubnetMask=255.255.255.0", fixedAddress);
+            Assert.Contains("WMI EnableStatic on 'jfc0': IPAddress=192.168.77.1 SubnetMask=255.255.0.0", fixedAddress);
             Assert.Contains(entry, app.hosts);
 
             app.hosts = "127.0.0.1\tlocalhost\n";

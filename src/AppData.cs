@@ -209,7 +209,9 @@ namespace Jellyfish_Connect
                     }
                     else
                     {
-                        Microsoft.Win32.TaskScheduler.TaskService.Instance.GetTask("Jellyfish Connect").Enabled = false;
+                        // With no task yet there is nothing to turn off.
+                        Microsoft.Win32.TaskScheduler.Task t = TaskService.Instance.GetTask("Jellyfish Connect");
+                        if (t != null) t.Enabled = false;
                     }
 
                     Properties.Settings.Default.Save();

@@ -88,6 +88,12 @@ namespace Jellyfish_Connect
             // always restores the window.
             if (this.WindowState.Equals(FormWindowState.Normal) || e.Button == MouseButtons.Left)
             {
+                // Restoring restarts remote access polling if that view is open, balancing the
+                // stop done on minimize.
+                if (this.WindowState.Equals(FormWindowState.Minimized) && ra.isOpen)
+                {
+                    ra.startTimer();
+                }
                 this.Show();
                 this.WindowState = FormWindowState.Normal;
                 this.TopMost = true;
@@ -128,11 +134,12 @@ namespace Jellyfish_Connect
         }
 
         /// <summary>
-        /// Closing the window never ends the app; it is turned into a minimize so the app keeps
-        /// running in the tray, and only the Exit menu item ends it.
+        /// Closing the window does not end the app; it is turned into a minimize so the app keeps
+        /// running in the tray, and only the Exit menu item or Windows ending the session ends it.
         /// </summary>
         private void Form_Close(object sender, FormClosingEventArgs e)
         {
+            if (e.CloseReason == CloseReason.WindowsShutDown) return;
             this.WindowState = FormWindowState.Minimized;
             // Setting WindowState while the form is closing may not raise Resize reliably, so the
             // minimize handling is called directly to hide the form and stop the remote access
@@ -172,10 +179,10 @@ namespace Jellyfish_Connect
 
             int attempts = 0;
             string lastError = "";
-            // The loop exits only after the server is constructed; at most five constructions are
-            // tried, and once attempts exceeds 3 the finally block calls stopApp, which shows a
-            // message and exits the app.
-            while (!serverStarted)
+            // The loop exits once the server is constructed or after five failed constructions;
+            // after the fifth the finally block calls stopApp, which shows a message, and the rest
+            // of the start is skipped.
+            while (!serverStarted && attempts <= 4)
             {
                 try
                 {
@@ -192,12 +199,12 @@ namespace Jellyfish_Connect
                 finally
                 {
                     // This check runs in finally even after a successful start, because continue
-                    // still passes through finally; it stays harmless because attempts only grows
-                    // on failure.
-                    if (attempts > 3)
+                    // still passes through finally, so it also asks that the server did not start.
+                    if (attempts > 3 && !serverStarted)
                     {
                         string errorMsg = "Failed to start the server application with error " + lastError;
                         stopApp(errorMsg);
+                        attempts++;
 
                     }
                     else if (!serverStarted)
@@ -208,6 +215,7 @@ namespace Jellyfish_Connect
                     }
                 }
             }
+            if (!serverStarted) return;
             try
             {
                 CoreWebView2Environment env = null;

@@ -127,6 +127,7 @@ namespace Jellyfish_Connect
             startInfo.FileName = "explorer.exe";
 
             Process process = Process.Start(startInfo);
+            process.Dispose();
         }
     }
 }

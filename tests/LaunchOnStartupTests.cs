@@ -1,3 +1,4 @@
+using Microsoft.Win32.TaskScheduler;
 using Xunit;
 
 namespace Jellyfish_Connect.Tests
@@ -23,6 +24,10 @@ namespace Jellyfish_Connect.Tests
         [Fact]
         public void setLaunchOnStartupTurnsTheLogonTaskOnAndOff()
         {
+            TaskService.Instance.RootFolder.DeleteTask("Jellyfish Connect", false);
+            Assert.Contains("window.onSetLaunchOnStartupComplete(", app.send("setLaunchOnStartup {\"isOn\":false}", "window.onSetLaunchOnStartup"));
+            Assert.False(launchOnStartup());
+
             string on = app.send("setLaunchOnStartup {\"isOn\":true}", "window.onSetLaunchOnStartupComplete(");
             Assert.True((bool)App.argument(on, "onSetLaunchOnStartupComplete")["isOn"]);
             Assert.True(launchOnStartup());

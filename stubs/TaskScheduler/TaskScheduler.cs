@@ -109,6 +109,15 @@ namespace Microsoft.Win32.TaskScheduler
             service.save();
             return task;
         }
+
+        public void DeleteTask(string name, bool exceptionOnNotExists = true)
+        {
+            if (service.tasks.RemoveAll(t => t.Name == name) == 0 && exceptionOnNotExists)
+            {
+                throw new FileNotFoundException("No task " + name);
+            }
+            service.save();
+        }
     }
 
     public class TaskService

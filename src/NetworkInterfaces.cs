@@ -108,7 +108,7 @@ namespace Jellyfish_Connect
                             if (ip.Address.AddressFamily == targetIp.AddressFamily) {
                                 // Only the first four bytes are read, so for IPv6 targets the
                                 // distance covers just the leading part of the address.
-                                long diff = Math.Abs(IPAddress.NetworkToHostOrder(BitConverter.ToInt32(targetIp.GetAddressBytes(), 0)) - IPAddress.NetworkToHostOrder(BitConverter.ToInt32(ip.Address.GetAddressBytes(), 0)));
+                                long diff = Math.Abs((long)(uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(targetIp.GetAddressBytes(), 0)) - (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(ip.Address.GetAddressBytes(), 0)));
                                 string adapterLower = netIntf.Name.ToString().ToLower();
                                 if (diff < minDiff && netIntf.OperationalStatus == OperationalStatus.Up && netIntf.NetworkInterfaceType != NetworkInterfaceType.Wireless80211 &&
                                 !adapterLower.Contains("bluetooth") && !adapterLower.Contains("zerotier")) {
@@ -124,7 +124,7 @@ namespace Jellyfish_Connect
                 if (!targetIp.ToString().StartsWith("172.27")) {
                     foreach (UnicastIPAddressInformation ip in netIntf.GetIPProperties().UnicastAddresses) {
                         if (ip.Address.AddressFamily == targetIp.AddressFamily) {
-                            long diff = Math.Abs(IPAddress.NetworkToHostOrder(BitConverter.ToInt32(targetIp.GetAddressBytes(), 0)) - IPAddress.NetworkToHostOrder(BitConverter.ToInt32(ip.Address.GetAddressBytes(), 0)));
+                            long diff = Math.Abs((long)(uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(targetIp.GetAddressBytes(), 0)) - (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(ip.Address.GetAddressBytes(), 0)));
                             if (diff < minDiff && netIntf.OperationalStatus == OperationalStatus.Up) {
                                 bestInterface = netIntf;
                                 minDiff = diff;
@@ -228,7 +228,9 @@ namespace Jellyfish_Connect
                             name = name.Replace("ZeroTier", "Jellyfish");
                             sKey.SetValue("FriendlyName", name);
                         }
+                        sKey.Close();
                     }
+                    rk.Close();
 
                     rk = Registry.LocalMachine;
                     rk = rk.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Network\{4D36E972-E325-11CE-BFC1-08002BE10318}\");
@@ -245,8 +247,10 @@ namespace Jellyfish_Connect
                                 name = name.Replace("ZeroTier One", "Jellyfish");
                                 sKey.SetValue("Name", name);
                             }
+                            sKey.Close();
                         }
                     }
+                    rk.Close();
                     return true;
                 }
                 else {
@@ -294,6 +298,8 @@ namespace Jellyfish_Connect
             // could block the process.
             string output = mtuOutput.StandardOutput.ReadToEnd();
             string stdErrStr = mtuOutput.StandardError.ReadToEnd();
+            mtuOutput.WaitForExit();
+            mtuOutput.Dispose();
 
             if (!String.IsNullOrEmpty(stdErrStr)) {
                 throw new Exception(stdErrStr);
@@ -335,6 +341,7 @@ namespace Jellyfish_Connect
                 output = mtuSet.StandardOutput.ReadToEnd();
                 stdErrStr = mtuSet.StandardError.ReadToEnd();
                 mtuSet.WaitForExit();
+                mtuSet.Dispose();
 
                 if (!String.IsNullOrEmpty(stdErrStr) || !output.Contains("Ok")) {
                     LogWriter.Instance.LogWrite("Failed to set mtu for network interface " + adapter.Description + "\nWith output of: " + output + "\nAnd error output: " + stdErrStr);

@@ -60,13 +60,12 @@ namespace Jellyfish_Connect
                         LogWriter.Instance.LogWrite("Failed to get the Jellyfish info with error:\n" + e.Message + " on ip " + jelly.IPAddress);
                         // Fallback when neither info endpoint answers. The fields are built from
                         // the mDNS name and the first TXT property, so the object still has every
-                        // key that later code indexes. The ElementAt calls throw if the record has
-                        // no services or properties. That exception is not caught here and ends
-                        // the whole scan.
+                        // key that later code indexes. A record with no services or properties
+                        // leaves those fields null.
                         jfInfo["hostname"] = jelly.DisplayName.Split(' ').Last();
-                        jfInfo["modelType"] = jelly.Services.Values.ElementAt(0)?.Properties.ElementAt(0)?.Values.ElementAt(0);
-                        jfInfo["model"] = jelly.Services.Values.ElementAt(0)?.Properties.ElementAt(0)?.Values.ElementAt(1);
-                        jfInfo["serial"] = jelly.Services.Values.ElementAt(0)?.Properties.ElementAt(0)?.Values.ElementAt(2);
+                        jfInfo["modelType"] = jelly.Services.Values.ElementAtOrDefault(0)?.Properties.ElementAtOrDefault(0)?.Values.ElementAtOrDefault(0);
+                        jfInfo["model"] = jelly.Services.Values.ElementAtOrDefault(0)?.Properties.ElementAtOrDefault(0)?.Values.ElementAtOrDefault(1);
+                        jfInfo["serial"] = jelly.Services.Values.ElementAtOrDefault(0)?.Properties.ElementAtOrDefault(0)?.Values.ElementAtOrDefault(2);
                         // "unknown" makes addToService skip the version comparison.
                         jfInfo["jfmVersion"] = "unknown";
                         jfInfo["displayName"] = $@"{jfInfo["model"]}";

@@ -89,18 +89,20 @@ namespace Jellyfish_Connect
                     // get latest info from Jellyfish if hostname and serial blank
                     if (String.IsNullOrEmpty(service["hostname"].ToString()) || String.IsNullOrEmpty(service["serial"].ToString()))
                     {
-                        HttpClient api = new HttpClient();
-                        // The server's reported hostName and serial overwrite the service's
-                        // fields, so the caller's JObject sees the new values.
-                        var response = await api.GetStringAsync("http://" + serverIp + "/api/system/info");
-                        JObject jfInfo = JObject.Parse(response);
-                        service["hostname"] = jfInfo["hostName"];
-                        service["serial"] = jfInfo["serial"];
+                        using (HttpClient api = new HttpClient())
+                        {
+                            // The server's reported hostName and serial overwrite the service's
+                            // fields, so the caller's JObject sees the new values.
+                            var response = await api.GetStringAsync("http://" + serverIp + "/api/system/info");
+                            JObject jfInfo = JObject.Parse(response);
+                            service["hostname"] = jfInfo["hostName"];
+                            service["serial"] = jfInfo["serial"];
+                        }
                     }
                     if (createTempHostsFile(service))
                     {
                         // override the hosts file with the temp one we just created
-                        replaceHostsFile();
+                        if (!replaceHostsFile()) throw new Exception("Failed to replace the hosts file");
                     }
                     if (!isRemote)
                     {
@@ -155,13 +157,13 @@ namespace Jellyfish_Connect
             var ipCollection = this.selectedNetworkService
                 .GetIPProperties()
                 .UnicastAddresses;
-            // With exactly two unicast addresses the second is taken as the adapter's IPv4
-            // address, with any other count the first. An adapter with no unicast addresses throws
-            // here.
-            var selectedIpv4 = ipCollection.Count == 2 ? ipCollection[1].Address.ToString() : ipCollection[0].Address.ToString();
+            // The adapter's first IPv4 unicast address is taken, or its first address when it has
+            // no IPv4 one. An adapter with no unicast addresses throws here.
+            var selectedUnicast = ipCollection.FirstOrDefault(ip => ip.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) ?? ipCollection[0];
+            var selectedIpv4 = selectedUnicast.Address.ToString();
             LogWriter.Instance.LogWrite("configuring service for selectedIpv4: " + selectedIpv4);
 
-            var selectedIpMask = ipCollection.Count == 2? ipCollection[1].IPv4Mask.ToString() : ipCollection[0].IPv4Mask.ToString();
+            var selectedIpMask = selectedUnicast.IPv4Mask.ToString();
 
             if (dbxType.Equals(kUserIdKey))
             {
@@ -320,10 +322,11 @@ namespace Jellyfish_Connect
                     }
                 }
             }
-            // The hosts file is only rewritten when an entry was actually removed.
+            // The hosts file is only rewritten when an entry was actually removed, and the entry
+            // only counts as removed once the hosts file was replaced.
             if (found && populateTempHostsFile(lines.ToArray()))
             {
-                replaceHostsFile();
+                found = replaceHostsFile();
             }
             return found;
         }
@@ -515,7 +518,7 @@ namespace Jellyfish_Connect
                 if (createTempHostsFile(service, true))
                 {
                     // override the hosts file with the temp one we just created
-                    replaceHostsFile();
+                    if (!replaceHostsFile()) throw new Exception("Failed to replace the hosts file");
                 }
                 else
                 {

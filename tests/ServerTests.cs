@@ -14,7 +14,7 @@ namespace Jellyfish_Connect.Tests
     public class ServerTests
     {
         private const string entry = "192.168.77.2\tjf-lab\t# JF0001";
-        private const string connection = "\"clientIpAddress\":\"192.168.77.1\",\"clientSubnetMask\":\"255.255.255.0\",\"serverIpAddress\":\"192.168.77.2\"";
+        private const string connection = "\"clientIpAddress\":\"192.168.77.5\",\"clientSubnetMask\":\"255.255.255.0\",\"serverIpAddress\":\"192.168.77.2\"";
         private readonly App app;
 
         public ServerTests(App app)
@@ -60,7 +60,7 @@ namespace Jellyfish_Connect.Tests
             string request = "connectService " + service.ToString(Formatting.None);
 
             string connected = app.send(request, "window.onConnectServiceComplete(");
-            Assert.Contains("WMI EnableStatic on 'jfc0': IPAddress=192.168.77.1 SubnetMask=255.255.255.0", connected);
+            Assert.Contains("WMI EnableStatic on 'jfc0': IPAddress=192.168.77.5 SubnetMask=255.255.255.0", connected);
             Assert.Contains(entry, app.hosts);
 
             JObject listed = getServices();
@@ -86,7 +86,7 @@ namespace Jellyfish_Connect.Tests
             string manual = "connectServiceManually {\"hostname\":\"jf-lab\",\"serial\":\"JF0001\",\"isRemote\":false,\"networkInterfaceName\":\"jfc0\"," + connection.Replace("255.255.255.0", "255.255.0.0");
 
             string fixedAddress = app.send(manual + ",\"networkInterfaceType\":\"ipAddress\"}", "window.onConnectServiceComplete(");
-            Assert.Contains("WMI EnableStatic on 'jfc0': IPAddress=192.168.77.1 SubnetMask=255.255.0.0", fixedAddress);
+            Assert.Contains("WMI EnableStatic on 'jfc0': IPAddress=192.168.77.5 SubnetMask=255.255.0.0", fixedAddress);
             Assert.Contains(entry, app.hosts);
 
             app.hosts = "127.0.0.1\tlocalhost\n";
@@ -100,11 +100,27 @@ namespace Jellyfish_Connect.Tests
         {
             app.hosts = "127.0.0.1\tlocalhost\n" + entry + "\n";
 
-            string updated = app.send("updateServiceHostname {\"service\":{\"hostname\":\"jf-lab2\",\"oldHostname\":\"jf-lab\",\"hasNewHostname\":true,\"serial\":\"JF0001\"},\"mountedShares\":[]}", "window.onServiceHostnameUpdated(");
+            string update = "updateServiceHostname {\"service\":{\"hostname\":\"jf-lab2\",\"oldHostname\":\"jf-lab\",\"hasNewHostname\":true,\"serial\":\"JF0001\"},\"mountedShares\":[]}";
+            string updated = app.send(update, "window.onServiceHostnameUpdated(");
 
             Assert.False((bool)App.argument(updated, "onServiceHostnameUpdated")["hasNewHostname"]);
             Assert.Contains("192.168.77.2\tjf-lab2\t# JF0001", app.hosts);
             Assert.DoesNotContain("\tjf-lab\t", app.hosts);
+
+            // A mount point cannot be replaced, so the hosts file keeps its old name.
+            app.hosts = "127.0.0.1\tlocalhost\n" + entry + "\n";
+            string hostsPath = Path.Combine(app.workFolder, "drivers", "etc", "hosts");
+            Process.Start("mount", "--bind " + hostsPath + " " + hostsPath).WaitForExit();
+            try
+            {
+                string failed = app.send(update, "window.onServiceHostname");
+                Assert.Contains("window.onServiceHostnameUpdateFailed(", failed);
+                Assert.Contains(entry, app.hosts);
+            }
+            finally
+            {
+                Process.Start("umount", hostsPath).WaitForExit();
+            }
         }
 
         [Fact]
@@ -132,6 +148,9 @@ namespace Jellyfish_Connect.Tests
                 Assert.Equal("JF0001", (string)fromTxt["serial"]);
                 Assert.Equal("Jellyfish Lab", (string)fromTxt["displayName"]);
                 Assert.Equal("jf-lab", (string)fromTxt["hostname"]);
+
+                restartServer("--no-info --no-txt");
+                Assert.Empty((JArray)App.argument(app.send("getServices", "window.onGetServices("), "onGetServices"));
 
                 restartServer("--jfm-version 1.9.0");
                 Assert.Empty((JArray)App.argument(app.send("getServices", "window.onGetServices("), "onGetServices"));

@@ -3,8 +3,9 @@
 // that order, and answers GET /api/system/info on port 80 with its system info as JSON.
 // Usage: JellyfishServer.exe [--hostname jf-lab] [--serial JF0001] [--model-type lab]
 //          [--model "Jellyfish Lab"] [--display-name "jellyfish lab"] [--jfm-version 2.2.5]
-//          [--model-size 10TB] [--legacy-only | --no-info]
-// --legacy-only answers only the legacy path /api/system/jellyfish/info; --no-info answers neither.
+//          [--model-size 10TB] [--legacy-only | --no-info] [--no-txt]
+// --legacy-only answers only the legacy path /api/system/jellyfish/info; --no-info answers neither;
+// --no-txt advertises no TXT properties.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,11 +33,13 @@ namespace JellyfishServer
                 ["model-size"] = "10TB",
             };
             string infoPath = "/api/system/info";
+            bool hasTxt = true;
             for (int i = 0; i < args.Length; i++)
             {
                 string name = args[i].TrimStart('-');
                 if (name == "legacy-only") infoPath = "/api/system/jellyfish/info";
                 else if (name == "no-info") infoPath = null;
+                else if (name == "no-txt") hasTxt = false;
                 else if (options.ContainsKey(name) && i + 1 < args.Length) options[name] = args[++i];
                 else throw new ArgumentException("Unknown option " + args[i]);
             }
@@ -63,9 +66,13 @@ namespace JellyfishServer
             ServiceProfile profile = new ServiceProfile("Jellyfish " + options["hostname"], "_syberio._tcp", 80, addresses);
             // The profile starts with a "txtvers" entry; the server's own keys come first.
             profile.Resources.OfType<TXTRecord>().First().Strings.Clear();
-            profile.AddProperty("modelType", options["model-type"]);
-            profile.AddProperty("model", options["model"]);
-            profile.AddProperty("serial", options["serial"]);
+            if (hasTxt)
+            {
+                profile.AddProperty("modelType", options["model-type"]);
+                profile.AddProperty("model", options["model"]);
+                profile.AddProperty("serial", options["serial"]);
+            }
+            else profile.Resources.RemoveAll(r => r is TXTRecord);
 
             MulticastService mdns = new MulticastService();
             ServiceDiscovery discovery = new ServiceDiscovery(mdns);

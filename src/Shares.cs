@@ -52,7 +52,8 @@ namespace Jellyfish_Connect
         public async static Task getSharePropsAsync(JObject service, JArray shares)
         {
             var sharesProps = new List<JObject>();
-            var mountedShares = getMountedShares();
+            // A failed drive enumeration (null) counts as no mounted shares.
+            var mountedShares = getMountedShares() ?? new string[0];
             var autoMountSetting = Properties.Settings.Default.autoMount;
             var pinnedShares = Properties.Settings.Default.pinnedShares;
 
@@ -65,15 +66,16 @@ namespace Jellyfish_Connect
                     var name = share["name"].ToString();
                     var serverPath = share["path"].ToString();
                     var searchPath = string.Format("{0}/{1}", service["hostname"], name);
-                    // Matching is by substring, so "nas/docs" also matches a mounted "nas/docs2".
-                    // When nothing matches, path is empty and the share counts as unmounted.
-                    var path = mountedShares.FirstOrDefault(s => s.Contains(searchPath)) ?? "";
+                    // A mounted path ends in "/host/share", so "nas/docs" does not match a mounted
+                    // "nas/docs2". When nothing matches, path is empty and the share counts as
+                    // unmounted.
+                    var path = mountedShares.FirstOrDefault(s => s.EndsWith("/" + searchPath)) ?? "";
                     var isMounted = !string.IsNullOrEmpty(path);
                     var type = "smb";
                     // The lookup omits the trailing newline, so it matches the entry wherever it
                     // sits in the list.
                     var isAutoMounted = autoMountSetting.Contains(string.Format("{0};{1};{2};{3}", service["serial"], service["hostname"], name, type));
-                    var isPinned = pinnedShares.Contains(string.Format("{0};{1}", service["serial"], name));
+                    var isPinned = pinnedShares.Contains(string.Format("{0};{1}\n", service["serial"], name));
 
                     JObject shareProps = new JObject(
                         new JProperty("name", name),
@@ -170,6 +172,7 @@ namespace Jellyfish_Connect
                 {
                     var output = process.StandardOutput.ReadToEnd();
                     var error = process.StandardError.ReadToEnd();
+                    process.Dispose();
 
                     LogWriter.Instance.LogWrite(output);
 
@@ -203,6 +206,7 @@ namespace Jellyfish_Connect
                 else
                 {
                     process.Kill();
+                    process.Dispose();
                     throw new Exception("Failed to mount");
                 }
             }
@@ -353,14 +357,19 @@ namespace Jellyfish_Connect
                     {
                         // Under HKCU\Network each subkey is named after a drive letter and holds a
                         // RemotePath value. A share that was mapped before gets its old letter
-                        // back, found by substring match on the share name.
-                        if (network.OpenSubKey(subkey).GetValue("RemotePath").ToString().Contains(share))
+                        // back, found by the path's last part, the share name.
+                        RegistryKey drive = network.OpenSubKey(subkey);
+                        string remotePath = (drive.GetValue("RemotePath") ?? "").ToString();
+                        drive.Close();
+                        if (remotePath.EndsWith("\\" + share))
                         {
                             char nextAvailableLetter = subkey.ToCharArray()[0];
                             LogWriter.Instance.LogWrite($"Next available drive letter from Registry: {nextAvailableLetter}");
+                            network.Close();
                             return nextAvailableLetter;
                         }
                     }
+                    network.Close();
                 }
             }
 
@@ -565,7 +574,7 @@ namespace Jellyfish_Connect
                 var authUserString = Properties.Settings.Default.authUsers;
                 // This runs only when a credential was found, so the serial entry is dropped from
                 // authUsers only for a host that had one.
-                var authMap = JsonConvert.DeserializeObject<Dictionary<string, JObject>>(authUserString);
+                var authMap = JsonConvert.DeserializeObject<Dictionary<string, JObject>>(authUserString) ?? new Dictionary<string, JObject>();
                 authMap.Remove(service["serial"].ToString());
 
                 Properties.Settings.Default.authUsers = JsonConvert.SerializeObject(authMap);
@@ -577,7 +586,7 @@ namespace Jellyfish_Connect
         {
             var autoMounts = Properties.Settings.Default.autoMount;
             // When there are no entries, drive enumeration is skipped and an empty array is used.
-            var mountedShares = string.IsNullOrEmpty(autoMounts) ? new string[0] : getMountedShares();
+            var mountedShares = string.IsNullOrEmpty(autoMounts) ? new string[0] : getMountedShares() ?? new string[0];
 
             foreach(var line in autoMounts.Split('\n')) 
             {
@@ -590,9 +599,9 @@ namespace Jellyfish_Connect
                     var shareName = parts[2];
                     var type = parts[3]; // not used but available
 
-                    // Shares that are already mapped are skipped, again by substring on
-                    // "host/share".
-                    if (!mountedShares.Any(share => share.Contains(hostname + "/" + shareName)))
+                    // Shares that are already mapped are skipped, again by the path's ending
+                    // "/host/share".
+                    if (!mountedShares.Any(share => share.EndsWith("/" + hostname + "/" + shareName)))
                     {
                         try
                         {
@@ -627,6 +636,7 @@ namespace Jellyfish_Connect
                             // exits. Each share is mounted in turn.
                             var output = process.StandardOutput.ReadToEnd();
                             var error = process.StandardError.ReadToEnd();
+                            process.Dispose();
 
                             LogWriter.Instance.LogWrite(output);
 

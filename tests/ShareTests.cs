@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using CredentialManagement;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -68,13 +69,22 @@ namespace Jellyfish_Connect.Tests
         public void mountShareMapsTheShareAsTheStoredUserAndOpensIt()
         {
             storeAnn();
+            // Drives mapped before: one with no path and another share whose name starts with this one's.
+            Registry.CurrentUser.CreateSubKey(@"Network\X").Close();
+            using (RegistryKey other = Registry.CurrentUser.CreateSubKey(@"Network\Y")) other.SetValue("RemotePath", @"\\jf-lab\media2");
+            try
+            {
+                JObject mounted = (JObject)App.argument(app.send("mountShare {\"service\":" + App.service + ",\"share\":" + share + "}", "window.onShareMount"), "onShareMountComplete")["share"];
 
-            JObject mounted = (JObject)App.argument(app.send("mountShare {\"service\":" + App.service + ",\"share\":" + share + "}", "window.onShareMount"), "onShareMountComplete")["share"];
-
-            Assert.Equal("Z://jf-lab/media", (string)mounted["path"]);
-            Assert.True((bool)mounted["isMounted"]);
-            Assert.Equal("Z:\t\\\\jf-lab\\media\tann\n", mapped);
-            Assert.Contains("explorer.exe :", app.waitForLaunch("explorer.exe"));
+                Assert.Equal("Z://jf-lab/media", (string)mounted["path"]);
+                Assert.True((bool)mounted["isMounted"]);
+                Assert.Equal("Z:\t\\\\jf-lab\\media\tann\n", mapped);
+                Assert.Contains("explorer.exe :", app.waitForLaunch("explorer.exe"));
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree("Network");
+            }
         }
 
         [Fact]

@@ -52,8 +52,7 @@ namespace Jellyfish_Connect
         public async static Task getSharePropsAsync(JObject service, JArray shares)
         {
             var sharesProps = new List<JObject>();
-            // A failed drive enumeration (null) counts as no mounted shares.
-            var mountedShares = getMountedShares() ?? new string[0];
+            var mountedShares = getMountedShares();
             var autoMountSetting = Properties.Settings.Default.autoMount;
             var pinnedShares = Properties.Settings.Default.pinnedShares;
 
@@ -390,8 +389,8 @@ namespace Jellyfish_Connect
             try
             {
                 var drives = DriveInfo.GetDrives();
-                // A null result, whether from no drives or from an exception, is how callers are
-                // told enumeration did not succeed.
+                // When there are no drives or enumeration throws, the failure is logged and the
+                // result is empty, so callers see no mounted shares.
                 if (drives != null && drives.Length != 0)
                 {
                     var mapping = new List<string>();
@@ -422,13 +421,13 @@ namespace Jellyfish_Connect
                 else
                 {
                     LogWriter.Instance.LogWrite("Failed to get the list of mounted shares");
-                    return null;
+                    return new string[0];
                 }
             }
             catch (Exception e)
             {
                 LogWriter.Instance.LogWrite("Failed to get the list of mounted shares with error: " + e.Message);
-                return null;
+                return new string[0];
             }
         }
 
@@ -586,7 +585,7 @@ namespace Jellyfish_Connect
         {
             var autoMounts = Properties.Settings.Default.autoMount;
             // When there are no entries, drive enumeration is skipped and an empty array is used.
-            var mountedShares = string.IsNullOrEmpty(autoMounts) ? new string[0] : getMountedShares() ?? new string[0];
+            var mountedShares = string.IsNullOrEmpty(autoMounts) ? new string[0] : getMountedShares();
 
             foreach(var line in autoMounts.Split('\n')) 
             {

@@ -433,7 +433,7 @@ namespace Jellyfish_Connect
                 case "getLaunchOnStartup":
                     // The value is sent back inside single quotes in a script, so the serialized
                     // JSON must not contain an unescaped single quote.
-                    String onboot = JsonConvert.SerializeObject(new d<bool>(AppData.launchOnStartup));
+                    String onboot = JsonConvert.SerializeObject(new { data = AppData.launchOnStartup });
                     _ = await appData.webView.ExecuteScriptAsync("window.onGetLaunchOnStartupComplete('" + onboot + "')");
 
                     break;

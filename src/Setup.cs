@@ -313,7 +313,7 @@ namespace Jellyfish_Connect
                 // DHCP is reported as off for every "172.27" server, whatever the adapter says.
                 // The last flag is isUsed, which starts false and is set below when a hosts entry
                 // points at this address.
-                var ipAdd = new h<string, string, string, NetworkInterfaceType, int, string, string, string, bool, bool, bool>(IPv6, iface.Description, iface.Name, iface.NetworkInterfaceType, iface.GetIPProperties().GetIPv4Properties().Mtu, iface.GetPhysicalAddress().ToString(), ipAddress, ip, !ipAddress.StartsWith("172.27") && iface.GetIPProperties().GetIPv4Properties().IsDhcpEnabled, isZT, false);
+                var ipAdd = new { ipv6 = IPv6, name = iface.Description, @interface = iface.Name, type = iface.NetworkInterfaceType, mtu = iface.GetIPProperties().GetIPv4Properties().Mtu, mac = iface.GetPhysicalAddress().ToString(), ipServer = ipAddress, ip, dhcp = !ipAddress.StartsWith("172.27") && iface.GetIPProperties().GetIPv4Properties().IsDhcpEnabled, isRemote = isZT, isUsed = false };
                 var interfaces = (JArray)jellyfish["interfaces"];
                 JObject interfaceName = new JObject(new JProperty("name", ipAdd.@interface));
                 interfaces.Add(interfaceName);

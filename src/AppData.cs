@@ -70,7 +70,7 @@ namespace Jellyfish_Connect
         {
             get
             {
-                return new ComputerInfo().OSFullName.ToString();
+                return new ComputerInfo().OSFullName;
             }
         }
 

@@ -109,7 +109,7 @@ namespace Jellyfish_Connect
                                 // Only the first four bytes are read, so for IPv6 targets the
                                 // distance covers just the leading part of the address.
                                 long diff = Math.Abs((long)(uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(targetIp.GetAddressBytes(), 0)) - (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(ip.Address.GetAddressBytes(), 0)));
-                                string adapterLower = netIntf.Name.ToString().ToLower();
+                                string adapterLower = netIntf.Name.ToLower();
                                 if (diff < minDiff && netIntf.OperationalStatus == OperationalStatus.Up && netIntf.NetworkInterfaceType != NetworkInterfaceType.Wireless80211 &&
                                 !adapterLower.Contains("bluetooth") && !adapterLower.Contains("zerotier")) {
                                     bestInterface = netIntf;

@@ -20,7 +20,7 @@ namespace Jellyfish_Connect
     {
         private static readonly bool isDebug = AppData.Instance.isDebug;
         private static readonly HttpClient client = new HttpClient();
-        public static List<string> hostsFile = null as List<string>;
+        public static List<string> hostsFile = null;
 
 
         public static async Task getServices()
@@ -147,7 +147,7 @@ namespace Jellyfish_Connect
                 var iface = (string)service["networkInterfaceName"];
                 if (iface != null)
                 {
-                    var networkInterface = NetworkInterfaces.getInterfaceWithDescription(iface.ToString());
+                    var networkInterface = NetworkInterfaces.getInterfaceWithDescription(iface);
                     if (networkInterface != null) SyberioServerCommunication.Instance.selectedNetworkService = networkInterface;
                 }
             }
@@ -342,12 +342,12 @@ namespace Jellyfish_Connect
                             // A manualSetup line starts with "#", so the first character is
                             // dropped before its address is compared with ipServer.
                             string ipHostsFormatted = (bool)jellyfish["useHostsFile"] ? ipHosts : ipHosts.Substring(1);
-                            JObject comparisonObj = ((JArray)jellyfish["ipv4"])
+                            JObject usedAddress = ipv4
                             .OfType<JObject>()
                             .FirstOrDefault(obj => obj.Value<string>("ipServer").Contains(ipHostsFormatted));
-                            if (comparisonObj != null)
+                            if (usedAddress != null)
                             {
-                                comparisonObj["isUsed"] = true;
+                                usedAddress["isUsed"] = true;
                             }
                             // If the hosts entry uses a different hostname from the one the server
                             // reports now, the old name is kept so the page can offer to replace
@@ -359,13 +359,12 @@ namespace Jellyfish_Connect
                         }
                     }
                 }
-                var ipv4Array3 = (JArray)jellyfish["ipv4"];
-                JObject comparisonObj1 = ((JArray)ipv4Array3)
+                JObject remoteAddress = ipv4
                 .OfType<JObject>()
                 .FirstOrDefault(obj => obj.Value<bool>("isRemote").Equals(true));
                 // A server counts as remote only when it is reachable through exactly one address
                 // and that address is flagged remote.
-                jellyfish["isRemote"] = (ipv4Array3.Count == 1) && (comparisonObj1 != null);
+                jellyfish["isRemote"] = (ipv4.Count == 1) && (remoteAddress != null);
             }
             catch (Exception e)
             {

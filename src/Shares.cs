@@ -556,7 +556,7 @@ namespace Jellyfish_Connect
             var credential = new Credential();
 
             // A missing hasNewHostname flag counts as false.
-            var hasNewHostname = (object)service["hasNewHostname"] != null && (bool)service["hasNewHostname"];
+            var hasNewHostname = service["hasNewHostname"] != null && (bool)service["hasNewHostname"];
 
             credential.Target = hasNewHostname ? service["oldHostname"].ToString() : service["hostname"].ToString();
             credential.Type = CredentialType.Generic;

@@ -358,8 +358,8 @@ namespace Jellyfish_Connect
                     Setup.disconnectService(jsonParam);
                     break;
                 case "openNetworkPreferences":
-                    ProcessStartInfo i = new ProcessStartInfo("NCPA.cpl") { UseShellExecute = true };
-                    _ = Process.Start(i);
+                    ProcessStartInfo startInfo = new ProcessStartInfo("NCPA.cpl") { UseShellExecute = true };
+                    _ = Process.Start(startInfo);
                     break;
                 case "getNetworkInterfaces":
                     await NetworkInterfaces.getNetworkInterfaces();

@@ -156,11 +156,11 @@ namespace Jellyfish_Connect
             // mode.
             if (useDhcp || isRemote)
             {
-                SyberioServerCommunication.Instance.dbxType = "dhcp";
+                SyberioServerCommunication.Instance.dbxType = SyberioServerCommunication.dhcpKey;
             }
             else
             {
-                SyberioServerCommunication.Instance.dbxType = "ipa";
+                SyberioServerCommunication.Instance.dbxType = SyberioServerCommunication.kIpaKey;
                 SyberioServerCommunication.Instance.clientIpAddress = clientIp;
 
             }
@@ -394,12 +394,12 @@ namespace Jellyfish_Connect
             manualConfig.clientNetMask = AppData.netmaskOverride;
             if (service["networkInterfaceType"].ToString().Equals("direct"))
             {
-                manualConfig.dbxType = "userId";
+                manualConfig.dbxType = SyberioServerCommunication.kUserIdKey;
                 int.TryParse(AppData.serverIpAddressOverride.Split('.')[2], out manualConfig.userNumber);
             }
             else if (service["networkInterfaceType"].ToString().Equals("ipAddress"))
             {
-                manualConfig.dbxType = "ipa";
+                manualConfig.dbxType = SyberioServerCommunication.kIpaKey;
                 manualConfig.clientIpAddress = service["clientIpAddress"].ToString();
             }
             else if (service["networkInterfaceType"].ToString().Equals("dhcp"))
@@ -408,7 +408,7 @@ namespace Jellyfish_Connect
                 // keeps its previous value.
                 if (!string.IsNullOrEmpty(AppData.serverIpAddressOverride)) // No way to return to DHCP without IP
                 {
-                    manualConfig.dbxType = "dhcp";
+                    manualConfig.dbxType = SyberioServerCommunication.dhcpKey;
                     manualConfig.serverIpAddress = AppData.serverIpAddressOverride;
                 }
             }
